@@ -28,9 +28,9 @@ namespace MeshView.MeshDecimation.WedgeScene
         {
             // Allowed texture drift grows with squared position drift scaled by ErrorCoef / Max,
             // e.g. moved 2 with Max 10 allows 0.01*4/10 = 0.004; Max of 0 divides by zero.
-            float err = ErrorCoef * Vector3.DistanceSquared(Scene.GetFaceVertex(face, vertex), 
-                OriginalScene.GetFaceVertex(face, vertex)) / Scene.Max;
-            float verr = Vector2.DistanceSquared(Scene.GetFaceTexture(face, vertex), OriginalScene.GetFaceTexture(face, vertex));
+            float err = ErrorCoef * (Scene.GetFaceVertex(face, vertex) - 
+                OriginalScene.GetFaceVertex(face, vertex)).LengthSquared / Scene.Max;
+            float verr = (Scene.GetFaceTexture(face, vertex) - OriginalScene.GetFaceTexture(face, vertex)).LengthSquared;
             return verr > err;
         }
 

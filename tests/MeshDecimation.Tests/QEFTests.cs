@@ -1,0 +1,62 @@
+using System.Linq;
+using MathNet.Numerics.LinearAlgebra;
+using MathNet.Numerics.LinearAlgebra.Double;
+using MeshView.MeshDecimation.FaceCollapse;
+using OpenTK;
+using Xunit;
+
+namespace MeshView.MeshDecimation.Tests
+{
+    public class QEFTests
+    {
+        /// <summary>
+        /// The wedge QEF of the sphere's vertex on ring 5, column 2, built as face collapse builds
+        /// it: the face QEFs of the wedge summed, then one system over position and attributes.
+        /// </summary>
+        internal static (QEF, WedgeScene.WedgeScene, int) SphereWedgeQEF(double textureWeight, double normalWeight)
+        {
+            var scene = Meshes.Sphere(16, 16);
+            var decimation = new FaceCollapseDecimation(scene) { TextureErrorWeight = textureWeight, NormalErrorWeight = normalWeight };
+            int wedge = scene.VertexWedges[2 + 4 * 16 + 1].Single();
+            QEF sum = scene.WedgeFaces[wedge].Select(f => new QEF(decimation, f)).Aggregate((l, r) => l + r);
+            return (QEF.ConstructQEFFromWedgeQEFs(sum), scene, wedge);
+        }
+
+        internal static void AssertAttributes(Vector<double> min, WedgeScene.WedgeScene scene, int wedge, int from = 0)
+        {
+            var expected = new[] { QEF.ToVector(scene.GetWedgeVertex(wedge)), QEF.ToVector(scene.GetTxtCoord(wedge)),
+                QEF.ToVector(scene.GetNormal(wedge)) }.SelectMany(v => v).ToArray();
+            for (int i = from; i < 8; i++)
+                Assert.Equal(expected[i], min[i], 3);
+        }
+
+        [Fact]
+        public void WedgeQEFFindsTheVertexItWasBuiltFrom()
+        {
+            var (qef, scene, wedge) = SphereWedgeQEF(1, 1);
+            Assert.True((scene.GetWedgeVertex(wedge) - new Vector3(1.176f, 1.111f, 1.176f)).Length < 1e-3);
+
+            Assert.False(qef.IsIllConditioned());
+            Vector<double> min = qef.FindMin();
+            AssertAttributes(min, scene, wedge);
+            Assert.Equal(0, qef.Evaluate(), 6);
+        }
+
+        [Fact]
+        public void FaceQEFWeighsTheDistanceToItsPlane()
+        {
+            var scene = Meshes.Sphere();
+            var decimation = new FaceCollapseDecimation(scene) { GeometricErrorWeight = 3 };
+            QEF qef = QEF.ConstructQEFFromWedgeQEFs(new QEF(decimation, 20));
+            // One plane leaves the position free along it.
+            Assert.True(qef.IsIllConditioned());
+
+            Vector3 corner = scene.GetFaceVertex(20, 0);
+            Vector3 normal = Vector3.Cross(scene.GetFaceVertex(20, 1) - corner, scene.GetFaceVertex(20, 2) - corner).Normalized();
+            int w = scene.Faces[60];
+            var at = DenseVector.OfEnumerable(new[] { QEF.ToVector(corner + 0.5f * normal), QEF.ToVector(scene.GetTxtCoord(w)),
+                QEF.ToVector(scene.GetNormal(w)) }.SelectMany(v => v));
+            Assert.Equal(3 * 0.25, qef.Evaluate(at), 4);
+        }
+    }
+}
