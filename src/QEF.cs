@@ -139,9 +139,7 @@ namespace MeshView.MeshDecimation {
             this.c = 0;
             for (int i = 0; i < inmat.ColumnCount; i++) {
                 double errorWeight = TextureErrorWeight;
-                // Columns 0 and 1 are texture coordinates and 2 to 4 are normals, yet this test
-                // sends column 2 to the texture weight.
-                if (i > 2)//x,y are texture coordinates; n are normals
+                if (i > 1)//x,y are texture coordinates; n are normals
                     errorWeight = NormalErrorWeight;
                 Vector<double> g_i = inmat.Column(i);
                 this.A = this.A.Add(g_i.ToColumnMatrix().Multiply(g_i.ToRowMatrix()).Multiply(errorWeight));
@@ -156,7 +154,7 @@ namespace MeshView.MeshDecimation {
             // ConstructQEFFromWedgeQEFs places them directly as off-diagonal blocks.
             for (int i = 0; i < g.Length; i++) {
                 double errorWeight = TextureErrorWeight;
-                if (i > 2)//x,y are texture coordinates; n are normals
+                if (i > 1)//x,y are texture coordinates; n are normals
                     errorWeight = NormalErrorWeight;
                 g[i] = g[i].Multiply(errorWeight);
             }
@@ -233,7 +231,7 @@ namespace MeshView.MeshDecimation {
                 b[2] += wedgeQEFs[i].b[2];
                 for (int j = 0; j < count2; j++) {
                     double errorWeight = wedgeQEFs[0].TextureErrorWeight;
-                    if (i > 2)
+                    if (j > 1)
                         errorWeight = wedgeQEFs[0].NormalErrorWeight;
                     // Off-diagonal blocks couple position to each wedge's attributes through the
                     // negated pre-weighted gradients, keeping A symmetric.
@@ -262,14 +260,9 @@ namespace MeshView.MeshDecimation {
             DenseVector result = DenseVector.Create(b.Count, 0);
             result.SetSubVector(0, 3, normalizedPosition);
             for (int i = 3; i < b.Count; i++) {
-                double errorWeight = TextureErrorWeight;
-                if (i > 2)
-                    errorWeight = NormalErrorWeight;
-
-                result[i] = (-A[0, i] * normalizedPosition[0] - b[i]);
-                result[i] += (-A[1, i] * normalizedPosition[1] - b[i]);
-                result[i] += (-A[2, i] * normalizedPosition[2] - b[i]);
-                result[i] /= errorWeight;
+                // The attribute block is diagonal, so each entry is minimized on its own.
+                result[i] = -(A[0, i] * normalizedPosition[0] + A[1, i] * normalizedPosition[1]
+                    + A[2, i] * normalizedPosition[2] + b[i]) / A[i, i];
             }
             return result;
         }

@@ -22,12 +22,12 @@ namespace MeshView.MeshDecimation.Tests
             return (QEF.ConstructQEFFromWedgeQEFs(sum), scene, wedge);
         }
 
-        internal static void AssertAttributes(Vector<double> min, WedgeScene.WedgeScene scene, int wedge, int from = 0)
+        internal static void AssertAttributes(Vector<double> min, WedgeScene.WedgeScene scene, int wedge)
         {
             var expected = new[] { QEF.ToVector(scene.GetWedgeVertex(wedge)), QEF.ToVector(scene.GetTxtCoord(wedge)),
                 QEF.ToVector(scene.GetNormal(wedge)) }.SelectMany(v => v).ToArray();
-            for (int i = from; i < 8; i++)
-                Assert.Equal(expected[i], min[i], 3);
+            for (int i = 0; i < 8; i++)
+                Assert.Equal(expected[i], min[i], 1e-3);
         }
 
         [Fact]
@@ -40,6 +40,17 @@ namespace MeshView.MeshDecimation.Tests
             Vector<double> min = qef.FindMin();
             AssertAttributes(min, scene, wedge);
             Assert.Equal(0, qef.Evaluate(), 6);
+        }
+
+        [Theory]
+        [InlineData(1, 0.01)]
+        [InlineData(0.01, 1)]
+        public void UnequalAttributeWeightsKeepTheExactMinimum(double textureWeight, double normalWeight)
+        {
+            // The sphere's data is linear across the vertex's faces, so any weighting gives it back.
+            var (qef, scene, wedge) = SphereWedgeQEF(textureWeight, normalWeight);
+            AssertAttributes(qef.FindMin(), scene, wedge);
+            AssertAttributes(qef.FindMin(scene.GetWedgeVertex(wedge)), scene, wedge);
         }
 
         [Fact]
