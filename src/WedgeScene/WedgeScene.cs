@@ -279,9 +279,7 @@ namespace MeshView.MeshDecimation.WedgeScene
                         // truncated to one triangle.
                         int n = tokens.Length - 1;
 
-                        // aux keeps length 3, so a face with more than three corners overflows it
-                        // at j == 3.
-                        if (ff.Length < n) ff = new int[n];
+                        if (ff.Length < n) { ff = new int[n]; aux = new int[n]; }
 
                         // Read all the vertices
                         // For each vertex we have a list of attributes (vertex, normal texture)

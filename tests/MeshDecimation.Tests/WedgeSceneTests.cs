@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using MeshView.MeshDecimation.FaceCollapse;
 using OpenTK;
 using Scene3D;
 using Xunit;
@@ -65,6 +68,30 @@ namespace MeshView.MeshDecimation.Tests
             scene.LoadFromObj(null);
             Assert.Equal(path, scene.FileName);
             Assert.Single(scene.Vertices);
+        }
+
+        [Fact]
+        public void QuadLinesLoadAsTheirFirstThreeCornersAndDecimate()
+        {
+            var sb = new StringBuilder();
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    sb.Append(FormattableString.Invariant($"v {i} {j} {(i * i + j * j) / 4f}\nvt {i / 3f} {j / 3f}\nvn 0 0 1\n"));
+            for (int i = 0; i < 3; i++)
+                for (int j = 0; j < 3; j++)
+                {
+                    int a = 4 * i + j + 1;
+                    sb.Append($"f {a}/{a}/{a} {a + 4}/{a + 4}/{a + 4} {a + 5}/{a + 5}/{a + 5} {a + 1}/{a + 1}/{a + 1}\n");
+                }
+            var scene = Meshes.Load(Meshes.Write(sb.ToString()));
+
+            Assert.Equal(9, scene.Faces.Count / 3);
+            Assert.Equal(new[] { 0, 4, 5 }, scene.FaceVerticesId(0));
+            new FaceCollapseDecimation(scene) { MaxFaces = 4 }.DecimateMesh(true);
+            string path = Path.Combine(Meshes.NewDir(), "out.obj");
+            scene.SaveToObj(path);
+            Assert.Equal(scene.Faces.Count, Meshes.Load(path).Faces.Count);
+            Assert.InRange(scene.Faces.Count / 3, 1, 4);
         }
 
         [Fact]
