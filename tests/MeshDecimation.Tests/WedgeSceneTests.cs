@@ -20,26 +20,25 @@ namespace MeshView.MeshDecimation.Tests
             "vt 0 0.25\nvt 1 0\nvt 0 1\nvn 0 0 1\n" +
             "f 1/1/1 2/2/1 3/3/1\nf 1/1/1 3/3/1 2/2/1\nf 1/1/1 1/1/1 2/2/1\n";
 
-        static WedgeScene.WedgeScene LoadSmall(string name = "mesh.obj")
+        static WedgeScene.WedgeScene LoadSmall(bool gzip = false)
         {
             string path = Meshes.Write(Small, "m.obj");
             File.WriteAllText(Path.ChangeExtension(path, ".mtl"), "newmtl texmap\nmap_Kd tex.png\n");
-            if (name.EndsWith(".gz"))
+            if (gzip)
             {
-                string gz = Path.Combine(Path.GetDirectoryName(path), name);
-                using (var output = new GZipStream(File.Create(gz), CompressionMode.Compress))
+                using (var output = new GZipStream(File.Create(path + ".gz"), CompressionMode.Compress))
                     output.Write(File.ReadAllBytes(path));
-                path = gz;
+                path += ".gz";
             }
             return Meshes.Load(path);
         }
 
         [Theory]
-        [InlineData("m.obj")]
-        [InlineData("m.obj.gz")]
-        public void LoadFromObjReadsPlainAndGzippedMesh(string name)
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LoadFromObjReadsPlainAndGzippedMesh(bool gzip)
         {
-            var scene = LoadSmall(name);
+            var scene = LoadSmall(gzip);
 
             Assert.Equal(3, scene.Vertices.Count);
             Assert.Equal(7, scene.Max);
