@@ -76,10 +76,19 @@ namespace MeshView.MeshDecimation {
             Vector<double> v0 = ToVector(scene.GetWedgeVertex(w0));
             Vector<double> v1 = ToVector(scene.GetWedgeVertex(w1));
             Vector<double> v2 = ToVector(scene.GetWedgeVertex(w2));
-            // Cross product length is twice the triangle area; a degenerate triangle gives zero
-            // here and the division below fills n with NaN or infinity.
+            // Cross product length is twice the triangle area.
             Vector<double> A = Cross(v1 - v0, v2 - v0);
             double area = A.L2Norm();
+            if (area == 0) {
+                // A triangle without area has no plane and no attribute gradients: it adds
+                // nothing, in the sizes the other faces have.
+                int count = GetAttribute(scene, w0).Count;
+                this.A = DenseMatrix.Create(3, 3, 0);
+                this.b = DenseVector.Create(3 + count, 0);
+                this.g = Enumerable.Repeat<Vector<double>>(DenseVector.Create(3, 0), count).ToArray();
+                Diagonal = 0;
+                return;
+            }
             Vector<double> n = A.Divide(area);//normalized normal
 
             // Plane offset so that n·p + d is zero for every point on the triangle's plane.

@@ -276,19 +276,20 @@ namespace MeshView.MeshDecimation.FaceCollapse
                     }
                 }                
             }
-            //we cannot modify our lists and want to merge overlapping sets -> we optimize to use two passes only
-            for (int j = 0; j < 2; j++)
+            //merge overlapping sets: each set takes in every later set it overlaps, and after it grows
+            //the later sets are checked again, so no wedge is left in two sets
+            for (int j = 0; j < toMerge.Count; j++)
             {
-                for(int i = 1; i < toMerge.Count; i++)
+                for(int i = j + 1; i < toMerge.Count; i++)
                 {
-                    if (toMerge[i - 1].Any(w => toMerge[i].Contains(w)))
+                    if (toMerge[j].Any(w => toMerge[i].Contains(w)))
                     {
                         foreach (int x in toMerge[i])
                         {
-                            toMerge[i - 1].Add(x);
+                            toMerge[j].Add(x);
                         }
                         toMerge.RemoveAt(i);
-                        i--;
+                        i = j;
                     }
                 }
             }
@@ -329,7 +330,8 @@ namespace MeshView.MeshDecimation.FaceCollapse
                 for (int i = 0; i < wedgeCount; i++)
                 {
                     Vector2 tex = new Vector2((float)newV[3 + i * step], (float)newV[3 + i * step + 1]);
-                    Vector3 norm = new Vector3((float)newV[3 + i * step + 2], (float)newV[3 + i * step + 3], (float)newV[3 + i * step + 4]).Normalized(); ;
+                    Vector3 norm = new Vector3((float)newV[3 + i * step + 2], (float)newV[3 + i * step + 3], (float)newV[3 + i * step + 4]);
+                    if (norm != Vector3.Zero) norm.Normalize();
                     Scene.Textures[Scene.Wedges[3 * wedges[i] + 2]] = tex;
                     Scene.Normals[Scene.Wedges[3 * wedges[i] + 1]] = norm;
                 }

@@ -79,12 +79,14 @@ namespace MeshView.MeshDecimation.VertexClustering
 
         /// <summary>
         /// The minimizer vector has eight components: position 0..2, texture 3..4, normal 5..7.
+        /// A zero normal stays zero.
         /// </summary>
         private (Vector3, Vector2, Vector3) FindMinimal(Vector<double> min)
         {
+            var normal = new Vector3((float)min[5], (float)min[6], (float)min[7]);
             return (new Vector3((float)min[0], (float)min[1], (float)min[2]),
                 new Vector2((float)min[3], (float)min[4]),
-                new Vector3((float)min[5], (float)min[6], (float)min[7]).Normalized());
+                normal == Vector3.Zero ? normal : normal.Normalized());
         }
 
         private Vector3 FindAvgVertex(int node)
@@ -146,11 +148,12 @@ namespace MeshView.MeshDecimation.VertexClustering
                         Normals[node] += Normals[child];
                     }
                     // For example, two children at x = 0 and x = 2 give x = 1; the summed normal
-                    // is then normalized.
+                    // is then normalized, unless the children's normals cancel out.
                     Vertices[node] /= nodes.Count();
                     Textures[node] /= nodes.Count();
                     Normals[node] /= nodes.Count();
-                    Normals[node] = Normals[node].Normalized();
+                    if (Normals[node] != Vector3.Zero)
+                        Normals[node] = Normals[node].Normalized();
                 }
             }
         }

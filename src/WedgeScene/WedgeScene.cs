@@ -123,10 +123,10 @@ namespace MeshView.MeshDecimation.WedgeScene
                         CompressionMode.Decompress));
             else
                 reader = new StreamReader(new FileStream(fileName, FileMode.Open));
-            // A missing file throws from FileStream before any parsing; a stream that throws while
-            // reading leaves the reader unclosed.
-            ReadObj(reader);
-            reader.Close();
+            // A missing file throws from FileStream before any parsing; the reader is closed even
+            // if reading throws.
+            using (reader)
+                ReadObj(reader);
 
         }
 
@@ -212,7 +212,7 @@ namespace MeshView.MeshDecimation.WedgeScene
                 string ln = reader.ReadLine();
 
                 if (ln == null)
-                    return;
+                    break;
                 // Everything after '#' is dropped, including inline comments after data.
                 int i = ln.IndexOf(COMMENT);                
                 if (i >= 0) ln = ln.Substring(0, i);
@@ -275,11 +275,9 @@ namespace MeshView.MeshDecimation.WedgeScene
                     case FACE:
                         if (tokens.Length < 4)
                             continue;
-                        // Only the first three corners are stored; polygons with more corners are
-                        // truncated to one triangle.
-                        int n = tokens.Length - 1;
-
-                        if (ff.Length < n) { ff = new int[n]; aux = new int[n]; }
+                        // Only the first three corners are read and stored; polygons with more
+                        // corners are truncated to one triangle.
+                        int n = 3;
 
                         // Read all the vertices
                         // For each vertex we have a list of attributes (vertex, normal texture)
@@ -291,11 +289,12 @@ namespace MeshView.MeshDecimation.WedgeScene
                             int t2 = 0, n2 = 0;
 
                             // Index 0 is invalid in OBJ; a bad corner breaks out and leaves aux[j]
-                            // at -1, which is then stored in Faces.
+                            // at -1, and the line is skipped below.
                             if (!int.TryParse(att[0], out ff[j]) || ff[j]==0) break;
-                            // Positive OBJ indices are 1-based; negative (relative) indices are
-                            // kept as they are, not resolved against the current count.
+                            // Positive OBJ indices are 1-based; negative ones count back from the
+                            // entries read so far, -1 being the last.
                             if (ff[j] > 0) ff[j]--;
+                            else ff[j] += Vertices.Count;
                             if (att.Length > 1)
                             {
                                 // A missing texture or normal field (e.g. "5//3") parses as 0 and
@@ -309,13 +308,17 @@ namespace MeshView.MeshDecimation.WedgeScene
                             if (t2 != 0)
                             {
                                 if (t2 > 0) t2--;
+                                else t2 += Textures.Count;
                             }
                             if (n2 != 0)
                             {
                                 if (n2 > 0) n2--;
+                                else n2 += Normals.Count;
                             }
                             aux[j]=GetWedgeForAttribute(ff[j], t2, n2);
                         }
+                        if (aux[0] < 0 || aux[1] < 0 || aux[2] < 0)
+                            continue;
                         // Stores the face
                         Faces.Add(aux[0]);
                         Faces.Add(aux[1]);
@@ -332,6 +335,10 @@ namespace MeshView.MeshDecimation.WedgeScene
                 }
             }
             while (!reader.EndOfStream);
+            // Corners without a texture or normal index point at entry 0, so a file with none
+            // gets a zero one.
+            if (Textures.Count == 0) Textures.Add(Vector2.Zero);
+            if (Normals.Count == 0) Normals.Add(Vector3.Zero);
         }
 
         // Loads the texture (.mtl file) avoiding loading material vector graphics textures.
@@ -343,11 +350,11 @@ namespace MeshView.MeshDecimation.WedgeScene
         private void loadTexture(string fileName)
         {
             FileInfo file = new FileInfo(fileName);
-            // Drops only the last dot-separated part and joins the rest without dots, e.g.
-            // "a.b.obj" becomes "ab".
+            // Drops the extension, and ".gz" before it, e.g. "a.b.obj.gz" becomes "a.b".
             List<string> name = file.Name.Split('.').ToList();
+            if (name.Count > 2 && name[name.Count - 1] == "gz") name.RemoveAt(name.Count - 1);
             name.RemoveAt(name.Count - 1);
-            string nameWithoutExtension = String.Concat(name);
+            string nameWithoutExtension = String.Join(".", name);
             // Matches any file whose name ends with that stem plus ".mtl", so "xab.mtl" also
             // matches "ab"; the first match wins.
             var files = Directory.EnumerateFiles(file.DirectoryName).Where(f => f.EndsWith(nameWithoutExtension + ".mtl"));
@@ -468,9 +475,8 @@ namespace MeshView.MeshDecimation.WedgeScene
                 int unif = -1;
                 for (int k = 0; k < 3; k++)
                 {
-                    // Compares only consecutive corners, so a face with corners 0 and 1 or 1 and 2
-                    // on the same vertex is dropped; a repeat of corners 0 and 2 is not caught
-                    // here.
+                    // Compares consecutive corners here and corners 2 and 0 below, so a face with
+                    // two corners on one vertex is dropped.
                     if (unif == Wedges[3 * Faces[3 * i + k]])
                     {
                         unif = -1;
@@ -483,7 +489,7 @@ namespace MeshView.MeshDecimation.WedgeScene
                     scene.SetNormal(vertex[k], Normals[Wedges[3 * Faces[3 * i + k] + 1]]);
                     scene.SetTxtCoord(vertex[k], Textures[Wedges[3 * Faces[3 * i + k] + 2]]);
                 }
-                if (unif != -1)
+                if (unif != -1 && unif != Wedges[3 * Faces[3 * i]])
                     scene.AddTriangle(vertex[0], vertex[1], vertex[2]);
             }
         }
@@ -504,13 +510,13 @@ namespace MeshView.MeshDecimation.WedgeScene
             Thread.CurrentThread.CurrentUICulture = ci;
 
             // Write the mtl line in obj file
-            FileInfo fileInfo = new FileInfo(FileName);            
+            FileInfo fileInfo = new FileInfo(FileName.Length > 0 ? FileName : file);
             List<string> name = fileInfo.Name.Split('.').ToList();
             name.RemoveAt(name.Count - 1);
             string nameWithoutExtension = String.Concat(name);
             var files = Directory.EnumerateFiles(fileInfo.DirectoryName).Where(f => f.EndsWith(nameWithoutExtension + ".mtl"));
             // FileMode.Create truncates an existing file.
-            StreamWriter writer = new StreamWriter (File.Open(file, FileMode.Create));
+            using StreamWriter writer = new StreamWriter (File.Open(file, FileMode.Create));
             // Only the stored mtl path is written; usemtl always names texmap regardless of the
             // material file content.
             if (MtlFile.Count() > 0)

@@ -89,8 +89,9 @@ namespace MeshView.MeshDecimation.WedgeScene
 
         private void SetVertexTexture(int face, int vertex, Vector2 txt)
         {            
-            // The old wedge stays in use by other faces and still lists this face in WedgeFaces.
+            // The old wedge no longer lists this face; other faces may still use it.
             int wedge = Scene.Faces[3 * face + vertex];
+            Scene.WedgeFaces[wedge].Remove(face);
 
             // Create a new wedge for each of the faces            
             int nwedge = Scene.Wedges.Count / 3;

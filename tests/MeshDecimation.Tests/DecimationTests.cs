@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using MeshView.MeshDecimation.FaceCollapse;
 using MeshView.MeshDecimation.VertexClustering;
 using OpenTK;
@@ -37,6 +38,49 @@ namespace MeshView.MeshDecimation.Tests
             Assert.Equal(3, scene.Faces.Count);
             Assert.Contains(new Vector3(1.05f, 0.5f, 0), scene.FaceVertices(0));
             Assert.Contains(new Vector3(-2 / 3f, 0, 0), scene.FaceVertices(0));
+        }
+
+        [Fact]
+        public void FaceCollapseMergesOverlappingWedgePairsIntoOneWedge()
+        {
+            // Collapsing the small face 1 2 3 pairs wedges on the three faces beside it; the
+            // first and last pairs share vertex 2's wedge, the middle one lies across a seam
+            // (texture row 1) from both. Six faces stay, on one side of the seam or the other.
+            var sb = new StringBuilder("vn 0 0 1\n");
+            foreach (string v in new[] { "0 0", "0.1 0", "0.05 0.08", "0.05 -1", "1 0.6", "-1 0.6", "-1 -1", "1 -1", "0 1.2" })
+                sb.Append($"v {v} 0\n");
+            for (int i = 0; i < 18; i++)
+                sb.Append($"vt {i % 9} {i / 9}\n");
+            foreach (string f in new[] { "1 2 3", "1 4 2", "2 5 3", "3 6 1 Y", "1 7 4", "1 6 7 Y", "2 4 8", "2 8 5", "3 5 9", "3 9 6 Y" })
+            {
+                var c = f.Split(' ');
+                int seam = c.Length > 3 ? 9 : 0;
+                sb.Append("f" + string.Concat(c.Take(3).Select(k => $" {k}/{int.Parse(k) + seam}/1")) + "\n");
+            }
+            var scene = Meshes.Load(Meshes.Write(sb.ToString()));
+            new FaceCollapseDecimation(scene) { MaxFaces = 6 }.DecimateMesh(false);
+
+            Assert.Equal(6, scene.Faces.Count / 3);
+            int center = scene.GetFaceVertexId(0, 0);
+            Assert.Equal(2, scene.Faces.Distinct().Count(w => scene.Wedges[3 * w] == center));
+            WedgeSceneToolsTests.AssertConsistent(scene);
+        }
+
+        [Fact]
+        public void MeshWithoutTextureOrNormalKeepsZeroNormals()
+        {
+            string obj = string.Concat(Meshes.SphereObj().Split('\n').Where(l => !l.StartsWith("vt") && !l.StartsWith("vn")).Select(l => l + "\n"));
+            obj = Regex.Replace(obj, @"/\d+/\d+", "");
+            foreach (var decimate in new Action<WedgeScene.WedgeScene>[] {
+                s => new FaceCollapseDecimation(s) { MaxFaces = 100 }.DecimateMesh(true),
+                s => new VertexClusteringQEF(s) { MaxNodes = 100 }.Decimate(true),
+                s => new VertexClusteringGeometricQEF(s) { MaxNodes = 100 }.Decimate(true) })
+            {
+                var scene = Meshes.Load(Meshes.Write(obj));
+                decimate(scene);
+                Assert.InRange(scene.Faces.Count / 3, 1, 223);
+                Assert.All(scene.Normals, n => Assert.Equal(Vector3.Zero, n));
+            }
         }
 
         [Fact]

@@ -12,12 +12,18 @@ namespace MeshView.MeshDecimation.Tests
         /// <summary>
         /// The wedge QEF of the sphere's vertex on ring 5, column 2, built as face collapse builds
         /// it: the face QEFs of the wedge summed, then one system over position and attributes.
+        /// With <paramref name="zeroAreaFace"/> the wedge also has a face with two corners on it.
         /// </summary>
-        internal static (QEF, WedgeScene.WedgeScene, int) SphereWedgeQEF(double textureWeight, double normalWeight)
+        internal static (QEF, WedgeScene.WedgeScene, int) SphereWedgeQEF(double textureWeight, double normalWeight, bool zeroAreaFace = false)
         {
             var scene = Meshes.Sphere(16, 16);
             var decimation = new FaceCollapseDecimation(scene) { TextureErrorWeight = textureWeight, NormalErrorWeight = normalWeight };
             int wedge = scene.VertexWedges[2 + 4 * 16 + 1].Single();
+            if (zeroAreaFace)
+            {
+                scene.Faces.AddRange(new[] { wedge, wedge, scene.Faces[0] });
+                scene.WedgeFaces[wedge].Add(scene.Faces.Count / 3 - 1);
+            }
             QEF sum = scene.WedgeFaces[wedge].Select(f => new QEF(decimation, f)).Aggregate((l, r) => l + r);
             return (QEF.ConstructQEFFromWedgeQEFs(sum), scene, wedge);
         }
@@ -51,6 +57,14 @@ namespace MeshView.MeshDecimation.Tests
             var (qef, scene, wedge) = SphereWedgeQEF(textureWeight, normalWeight);
             AssertAttributes(qef.FindMin(), scene, wedge);
             AssertAttributes(qef.FindMin(scene.GetWedgeVertex(wedge)), scene, wedge);
+        }
+
+        [Fact]
+        public void ZeroAreaFaceAddsNothingToTheWedgeQEF()
+        {
+            var (qef, scene, wedge) = SphereWedgeQEF(1, 1, true);
+            Assert.False(qef.IsIllConditioned());
+            AssertAttributes(qef.FindMin(), scene, wedge);
         }
 
         [Fact]

@@ -57,10 +57,10 @@ namespace MeshView.MeshDecimation.Tests
         public void LoadFromObjFindsSiblingMtlAndIgnoresEmptyNames()
         {
             string path = Meshes.Write("v 0 0 0\n", "a.b.obj");
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "ab.mtl"),
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "a.b.mtl"),
                 "map_Kd tex.tga\nmap_Ka tex.jpg\n");
             var scene = Meshes.Load(path);
-            Assert.EndsWith("ab.mtl", scene.MtlFile);
+            Assert.EndsWith("a.b.mtl", scene.MtlFile);
             Assert.EndsWith("tex.jpg", scene.TextureFileName);
 
             scene.LoadFromObj("");
@@ -70,17 +70,32 @@ namespace MeshView.MeshDecimation.Tests
         }
 
         [Fact]
+        public void FacesWithoutTextureOrNormalGetZeroOnes()
+        {
+            var scene = Meshes.Load(Meshes.Write("v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n"));
+            Assert.Equal(new[] { Vector2.Zero }, scene.Textures);
+            Assert.Equal(new[] { Vector3.Zero }, scene.Normals);
+
+            var brep = new SceneBrep();
+            scene.ToScene(brep);
+            Assert.Equal(new[] { 0, 1, 2 }, brep.Triangles);
+        }
+
+        [Fact]
         public void QuadLinesLoadAsTheirFirstThreeCornersAndDecimate()
         {
+            // Each quad has texture coordinates of its own, so a fourth corner is the only use of
+            // its texture on that vertex.
             var sb = new StringBuilder();
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++)
-                    sb.Append(FormattableString.Invariant($"v {i} {j} {(i * i + j * j) / 4f}\nvt {i / 3f} {j / 3f}\nvn 0 0 1\n"));
+                    sb.Append(FormattableString.Invariant($"v {i} {j} {(i * i + j * j) / 4f}\nvn 0 0 1\n"));
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
                 {
-                    int a = 4 * i + j + 1;
-                    sb.Append($"f {a}/{a}/{a} {a + 4}/{a + 4}/{a + 4} {a + 5}/{a + 5}/{a + 5} {a + 1}/{a + 1}/{a + 1}\n");
+                    int a = 4 * i + j + 1, t = 4 * (3 * i + j) + 1;
+                    sb.Append(FormattableString.Invariant($"vt {i / 3f} {j / 3f}\nvt {(i + 1) / 3f} {j / 3f}\nvt {(i + 1) / 3f} {(j + 1) / 3f}\nvt {i / 3f} {(j + 1) / 3f}\n"));
+                    sb.Append($"f {a}/{t}/{a} {a + 4}/{t + 1}/{a + 4} {a + 5}/{t + 2}/{a + 5} {a + 1}/{t + 3}/{a + 1}\n");
                 }
             var scene = Meshes.Load(Meshes.Write(sb.ToString()));
 

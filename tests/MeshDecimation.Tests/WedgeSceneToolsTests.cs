@@ -10,8 +10,8 @@ namespace MeshView.MeshDecimation.Tests
     public class WedgeSceneToolsTests
     {
         /// <summary>
-        /// Every index is in range, and each face corner's wedge is listed under its vertex and
-        /// lists the face.
+        /// Every index is in range, each face corner's wedge is listed under its vertex and lists
+        /// the face, and every wedge is some face's corner.
         /// </summary>
         internal static void AssertConsistent(WedgeScene.WedgeScene scene)
         {
@@ -28,6 +28,7 @@ namespace MeshView.MeshDecimation.Tests
                 Assert.Contains(w, scene.VertexWedges[scene.Wedges[3 * w]]);
                 Assert.Contains(i / 3, scene.WedgeFaces[w]);
             }
+            Assert.Equal(scene.Wedges.Count / 3, scene.Faces.Distinct().Count());
         }
 
         [Fact]
