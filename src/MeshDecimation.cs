@@ -1,3 +1,5 @@
+using OpenTK;
+
 namespace MeshView.MeshDecimation
 {
     /// <summary>
@@ -24,6 +26,15 @@ namespace MeshView.MeshDecimation
         {
             Scene = scene;
             OriginalScene = scene.CopyScene();
+        }
+
+        /// <summary>
+        /// <paramref name="n"/> scaled to unit length; a zero normal, which has no direction,
+        /// stays zero.
+        /// </summary>
+        protected static Vector3 Normalized(Vector3 n)
+        {
+            return n == Vector3.Zero ? n : n.Normalized();
         }
     }
 }

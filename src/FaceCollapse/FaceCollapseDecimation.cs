@@ -330,8 +330,7 @@ namespace MeshView.MeshDecimation.FaceCollapse
                 for (int i = 0; i < wedgeCount; i++)
                 {
                     Vector2 tex = new Vector2((float)newV[3 + i * step], (float)newV[3 + i * step + 1]);
-                    Vector3 norm = new Vector3((float)newV[3 + i * step + 2], (float)newV[3 + i * step + 3], (float)newV[3 + i * step + 4]);
-                    if (norm != Vector3.Zero) norm.Normalize();
+                    Vector3 norm = Normalized(new Vector3((float)newV[3 + i * step + 2], (float)newV[3 + i * step + 3], (float)newV[3 + i * step + 4]));
                     Scene.Textures[Scene.Wedges[3 * wedges[i] + 2]] = tex;
                     Scene.Normals[Scene.Wedges[3 * wedges[i] + 1]] = norm;
                 }

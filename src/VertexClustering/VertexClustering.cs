@@ -123,11 +123,11 @@ namespace MeshView.MeshDecimation.VertexClustering
                 Scene.SetFaceTexture(i, 0, Textures[info1.Item1]);
                 // Node normals can be sums or blends, so they are normalized before being stored
                 // on the face; a zero normal stays zero.
-                Scene.SetFaceNormal(i, 0, Normals[info1.Item1] == Vector3.Zero ? Vector3.Zero : Normals[info1.Item1].Normalized());
+                Scene.SetFaceNormal(i, 0, Normalized(Normals[info1.Item1]));
                 Scene.SetFaceTexture(i, 1, Textures[info2.Item1]);
-                Scene.SetFaceNormal(i, 1, Normals[info2.Item1] == Vector3.Zero ? Vector3.Zero : Normals[info2.Item1].Normalized());
+                Scene.SetFaceNormal(i, 1, Normalized(Normals[info2.Item1]));
                 Scene.SetFaceTexture(i, 2, Textures[info3.Item1]);
-                Scene.SetFaceNormal(i, 2, Normals[info3.Item1] == Vector3.Zero ? Vector3.Zero : Normals[info3.Item1].Normalized());
+                Scene.SetFaceNormal(i, 2, Normalized(Normals[info3.Item1]));
             }
 
             // The texture fixer sees removeFaces before they are deleted, so face indices still

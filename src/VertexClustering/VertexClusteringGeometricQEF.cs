@@ -119,10 +119,8 @@ namespace MeshView.MeshDecimation.VertexClustering
 
                 var d1 = v2 - v1;
                 var d2 = v3 - v1;
-                var n = Vector3.Cross(d1, d2);
                 // A face without area has no plane; its zero normal adds no error.
-                if (n != Vector3.Zero)
-                    n.Normalize();
+                var n = Normalized(Vector3.Cross(d1, d2));
 
                 FaceNormals.Add(n);
                 // Plane offset d, so that dot(p, n) + d is the signed distance of p from the face

@@ -79,14 +79,12 @@ namespace MeshView.MeshDecimation.VertexClustering
 
         /// <summary>
         /// The minimizer vector has eight components: position 0..2, texture 3..4, normal 5..7.
-        /// A zero normal stays zero.
         /// </summary>
         private (Vector3, Vector2, Vector3) FindMinimal(Vector<double> min)
         {
-            var normal = new Vector3((float)min[5], (float)min[6], (float)min[7]);
             return (new Vector3((float)min[0], (float)min[1], (float)min[2]),
                 new Vector2((float)min[3], (float)min[4]),
-                normal == Vector3.Zero ? normal : normal.Normalized());
+                Normalized(new Vector3((float)min[5], (float)min[6], (float)min[7])));
         }
 
         private Vector3 FindAvgVertex(int node)
@@ -152,8 +150,7 @@ namespace MeshView.MeshDecimation.VertexClustering
                     Vertices[node] /= nodes.Count();
                     Textures[node] /= nodes.Count();
                     Normals[node] /= nodes.Count();
-                    if (Normals[node] != Vector3.Zero)
-                        Normals[node] = Normals[node].Normalized();
+                    Normals[node] = Normalized(Normals[node]);
                 }
             }
         }
