@@ -345,7 +345,7 @@ namespace MeshView.MeshDecimation.VertexClustering
                 // Mergeable nodes are queued and not descended into; their children are leaves
                 // anyway.
                 if (IsInternal[node] && IsParentOfLeaves(node))
-                    EvaluteAndEnqueuNode(node);
+                    EvaluateAndEnqueueNode(node);
                 else
                 {
                     // do breadth first traversal
@@ -364,7 +364,7 @@ namespace MeshView.MeshDecimation.VertexClustering
         /// <summary>
         /// The error is stored before the add because the heap compares through NodeErrors.
         /// </summary>
-        void EvaluteAndEnqueuNode(int n)
+        void EvaluateAndEnqueueNode(int n)
         {
             NodeErrors[n] = NodeError(n);
             Queue.Add(n);
@@ -397,7 +397,7 @@ namespace MeshView.MeshDecimation.VertexClustering
                 if (parent != -1)
                 {
                     // Collapsing a node may make its parent mergeable, which then joins the heap.
-                    if (IsInternal[parent] && IsParentOfLeaves(parent)) EvaluteAndEnqueuNode(parent);
+                    if (IsInternal[parent] && IsParentOfLeaves(parent)) EvaluateAndEnqueueNode(parent);
                 }
             }
 

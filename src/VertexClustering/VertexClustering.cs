@@ -92,10 +92,10 @@ namespace MeshView.MeshDecimation.VertexClustering
                 wedgeNodes[i] = info.Item1;
             });
             // Grouping lets each node's position be written once for all wedges that fall into it.
-            var grupedWedgeNodes = wedgeNodes
+            var groupedWedgeNodes = wedgeNodes
                 .Select((n, w) => new { n = n, w = w })
                 .GroupBy(w => w.n);
-            foreach (var allWedgesForNode in grupedWedgeNodes)
+            foreach (var allWedgesForNode in groupedWedgeNodes)
             {
                 Scene.UpdateVertexForWedges(allWedgesForNode.Select(w => w.w).ToList(), Vertices[allWedgesForNode.Key]);
             }

@@ -126,8 +126,8 @@ namespace MeshView.MeshDecimation.VertexClustering
             // plain average of its children.
             if (!current.IsIllConditioned())
             {
-                var (_, vetex, texture, normal) = GetMinimalErrorVertex(current, node);
-                Vertices[node] = vetex;
+                var (_, vertex, texture, normal) = GetMinimalErrorVertex(current, node);
+                Vertices[node] = vertex;
                 Textures[node] = texture;
                 Normals[node] = normal;
             }
