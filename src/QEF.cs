@@ -221,8 +221,8 @@ namespace MeshView.MeshDecimation {
         /// </summary>
         public static QEF ConstructQEFFromWedgeQEFs(params QEF[] wedgeQEFs) {
             int count = wedgeQEFs.Count();
-            int count2 = wedgeQEFs[0].g.Count();
-            Matrix<double> A = DenseMatrix.Create(3 + count * count2, 3 + count * count2, 0.0);
+            int attributeCount = wedgeQEFs[0].g.Count();
+            Matrix<double> A = DenseMatrix.Create(3 + count * attributeCount, 3 + count * attributeCount, 0.0);
             Matrix<double> JTJ = wedgeQEFs[0].A;
             double diag = wedgeQEFs[0].Diagonal;
             for (int i = 1; i < count; i++) {
@@ -233,23 +233,23 @@ namespace MeshView.MeshDecimation {
             A.SetSubMatrix(0, 0, JTJ);
 
             double c = 0;
-            Vector<double> b = DenseVector.Create(3 + count * count2, 0.0);
+            Vector<double> b = DenseVector.Create(3 + count * attributeCount, 0.0);
             for (int i = 0; i < count; i++) {
                 b[0] += wedgeQEFs[i].b[0];
                 b[1] += wedgeQEFs[i].b[1];
                 b[2] += wedgeQEFs[i].b[2];
-                for (int j = 0; j < count2; j++) {
+                for (int j = 0; j < attributeCount; j++) {
                     double errorWeight = wedgeQEFs[0].TextureErrorWeight;
                     if (j > 1)
                         errorWeight = wedgeQEFs[0].NormalErrorWeight;
                     // Off-diagonal blocks couple position to each wedge's attributes through the
                     // negated pre-weighted gradients, keeping A symmetric.
-                    A.SetColumn(3 + i * count2 + j, 0, 3, wedgeQEFs[i].g[j].Multiply(-1));
-                    A.SetRow(3 + i * count2 + j, 0, 3, wedgeQEFs[i].g[j].Multiply(-1));
+                    A.SetColumn(3 + i * attributeCount + j, 0, 3, wedgeQEFs[i].g[j].Multiply(-1));
+                    A.SetRow(3 + i * attributeCount + j, 0, 3, wedgeQEFs[i].g[j].Multiply(-1));
                     // The attribute diagonal is the summed Diagonal times the weight; each QEF
                     // starts with Diagonal 1, so it counts the merged faces.
-                    A[3 + i * count2 + j, 3 + i * count2 + j] = diag * errorWeight;
-                    b[3 + i * count2 + j] = wedgeQEFs[i].b[3 + j];
+                    A[3 + i * attributeCount + j, 3 + i * attributeCount + j] = diag * errorWeight;
+                    b[3 + i * attributeCount + j] = wedgeQEFs[i].b[3 + j];
                 }
                 c += wedgeQEFs[i].c;
             }
@@ -265,13 +265,13 @@ namespace MeshView.MeshDecimation {
         /// Fills the attribute entries for a fixed position instead of solving the whole system.
         /// </summary>
         public Vector<double> FindMin(Vector3 v) {
-            Vector<double> normalizedPosition = ToVector(v);
+            Vector<double> position = ToVector(v);
             DenseVector result = DenseVector.Create(b.Count, 0);
-            result.SetSubVector(0, 3, normalizedPosition);
+            result.SetSubVector(0, 3, position);
             for (int i = 3; i < b.Count; i++) {
                 // The attribute block is diagonal, so each entry is minimized on its own.
-                result[i] = -(A[0, i] * normalizedPosition[0] + A[1, i] * normalizedPosition[1]
-                    + A[2, i] * normalizedPosition[2] + b[i]) / A[i, i];
+                result[i] = -(A[0, i] * position[0] + A[1, i] * position[1]
+                    + A[2, i] * position[2] + b[i]) / A[i, i];
             }
             return result;
         }

@@ -26,7 +26,7 @@ namespace MeshView.MeshDecimation.WedgeScene
             List<int> newFaces = new List<int>(scene.Faces.Count);
             Dictionary<int, List<int>> newVW = new Dictionary<int, List<int>>(scene.VertexWedges.Count);
             Dictionary<int, List<int>> newWF = new Dictionary<int, List<int>>(scene.WedgeFaces.Count);
-            Dictionary<int, int> Wedges = new Dictionary<int, int>(scene.Wedges.Count);
+            Dictionary<int, int> oldNewWedgeMapping = new Dictionary<int, int>(scene.Wedges.Count);
             //Remove faces from WedgeFaces
             for (int i = 0; i < scene.Wedges.Count / 3; i++)
             {
@@ -36,7 +36,7 @@ namespace MeshView.MeshDecimation.WedgeScene
                 {
                     // Records old wedge index to new wedge index; new indices follow ascending old
                     // order, so wedge 5 kept after three survivors becomes 3.
-                    Wedges.Add(i, newWedges.Count / 3);
+                    oldNewWedgeMapping.Add(i, newWedges.Count / 3);
                     newWedges.Add(scene.Wedges[3 * i]);
                     newWedges.Add(scene.Wedges[3 * i + 1]);
                     newWedges.Add(scene.Wedges[3 * i + 2]);
@@ -60,25 +60,25 @@ namespace MeshView.MeshDecimation.WedgeScene
                     int w = scene.Faces[i];
                     // A corner whose wedge was dropped is skipped; this only happens when the face
                     // is being removed anyway.
-                    if (Wedges.ContainsKey(w))
+                    if (oldNewWedgeMapping.ContainsKey(w))
                     {
                         // New face index is taken before the add, so all three corners of one kept
                         // face share the same index.
-                        AddReferenceToEntity(newWF, Wedges[w], newFaces.Count / 3);
-                        newFaces.Add(Wedges[w]);
+                        AddReferenceToEntity(newWF, oldNewWedgeMapping[w], newFaces.Count / 3);
+                        newFaces.Add(oldNewWedgeMapping[w]);
                     }
                 }
             }
             //Remove unused Textures, Vertices and Normals
-            Dictionary<int, int> newOldVertexMapping = CleanUpWedgeProps(newVertices, scene.Vertices, newWedges);
+            Dictionary<int, int> oldNewVertexMapping = CleanUpWedgeProps(newVertices, scene.Vertices, newWedges);
             // The mapping's key is the old vertex id and its value the new one, so the old
             // VertexWedges are read here before they are replaced.
-            foreach (var kv in newOldVertexMapping)
+            foreach (var kv in oldNewVertexMapping)
             {
                 foreach (int w in scene.VertexWedges[kv.Key])
                 {
-                    if (Wedges.ContainsKey(w) && newWF.ContainsKey(Wedges[w]) && newWF[Wedges[w]].Count > 0)
-                        AddReferenceToEntity(newVW, kv.Value, Wedges[w]);
+                    if (oldNewWedgeMapping.ContainsKey(w) && newWF.ContainsKey(oldNewWedgeMapping[w]) && newWF[oldNewWedgeMapping[w]].Count > 0)
+                        AddReferenceToEntity(newVW, kv.Value, oldNewWedgeMapping[w]);
                 }
             }
             // Wedge slot 1 is the normal index and slot 2 the texture index; slot 0, the vertex,
