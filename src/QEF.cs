@@ -172,7 +172,7 @@ namespace MeshView.MeshDecimation {
         public QEF Copy() {
             // g is shared with the copy, not duplicated; operator + builds new arrays, so sums
             // don't alias it.
-            QEF result = new QEF() {
+            return new QEF() {
                 A = DenseMatrix.OfMatrix(this.A),
                 b = DenseVector.OfVector(this.b),
                 c = this.c,
@@ -182,7 +182,6 @@ namespace MeshView.MeshDecimation {
                 TextureErrorWeight = this.TextureErrorWeight,
                 NormalErrorWeight = this.NormalErrorWeight,
             };
-            return result;
         }
 
         /// <summary>
@@ -290,8 +289,7 @@ namespace MeshView.MeshDecimation {
 
         public double Evaluate(Vector<double> v) {
             // Quadratic form pᵀAp + 2bᵀp + c, the weighted squared error at v.
-            double result = v.DotProduct(A.Multiply(v)) + 2 * b.DotProduct(v) + c;
-            return result;
+            return v.DotProduct(A.Multiply(v)) + 2 * b.DotProduct(v) + c;
         }
     }
 }

@@ -323,7 +323,7 @@ namespace MeshView.MeshDecimation.FaceCollapse
                 // The first three components of the minimum are the shared vertex position.
                 Scene.Vertices[Scene.Wedges[3 * wedges[0]]] = new Vector3((float)newV[0], (float)newV[1], (float)newV[2]);
 
-                int wedgeCount = wedges.Count();
+                int wedgeCount = wedges.Count;
                 // Per-wedge block size in the solution; 5 per wedge holds 2 texture and 3 normal
                 // values.
                 int step = (newV.Count - 3) / wedgeCount;

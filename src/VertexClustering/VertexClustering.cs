@@ -85,7 +85,7 @@ namespace MeshView.MeshDecimation.VertexClustering
             // wedge.
             var wedgeNodes = new int[Scene.Wedges.Count / 3];
             // Each iteration writes only its own slot, so the parallel loop needs no locking.
-            Parallel.For(0, wedgeNodes.Count(), i =>
+            Parallel.For(0, wedgeNodes.Length, i =>
             {
                 var wedge = Scene.GetWedgeVertex(i);
                 var info = Octree.FindDeepestNodeForVertex(ref wedge);

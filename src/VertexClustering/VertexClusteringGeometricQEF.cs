@@ -39,7 +39,7 @@ namespace MeshView.MeshDecimation.VertexClustering
 
                 // Uses the first wedge of the vertex, so every vertex is expected to have at least
                 // one wedge.
-                var wedgeId = Scene.VertexWedges[(VertexFaces[vertex].Item1)][0];
+                var wedgeId = Scene.VertexWedges[VertexFaces[vertex].Item1][0];
                 Textures[node] = Scene.GetTxtCoord(wedgeId);
                 Normals[node] = Scene.GetNormal(wedgeId);
             }
@@ -125,7 +125,7 @@ namespace MeshView.MeshDecimation.VertexClustering
                 FaceNormals.Add(n);
                 // Plane offset d, so that dot(p, n) + d is the signed distance of p from the face
                 // plane.
-                FaceDs.Add((-Vector3.Dot(v1, n)));
+                FaceDs.Add(-Vector3.Dot(v1, n));
                 VertexFaces.Add((v1ID, face));
                 VertexFaces.Add((v2ID, face));
                 VertexFaces.Add((v3ID, face));

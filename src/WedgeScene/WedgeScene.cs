@@ -95,7 +95,6 @@ namespace MeshView.MeshDecimation.WedgeScene
                 res.VertexWedges.Add(item.Key, new List<int>(item.Value));
             }
             res.WedgeFaces = new Dictionary<int, List<int>>(WedgeFaces.Count);
-            res.WedgeFaces = new Dictionary<int, List<int>>(WedgeFaces.Count);
             foreach (var item in WedgeFaces)
             {
                 res.WedgeFaces.Add(item.Key, new List<int>(item.Value));
@@ -505,7 +504,7 @@ namespace MeshView.MeshDecimation.WedgeScene
             CultureInfo c = Thread.CurrentThread.CurrentCulture;
             CultureInfo ui = Thread.CurrentThread.CurrentUICulture;
             // en-US makes float interpolation use '.' as the decimal separator in the lines below.
-            CultureInfo ci = new System.Globalization.CultureInfo("en-US");
+            CultureInfo ci = new CultureInfo("en-US");
             Thread.CurrentThread.CurrentCulture = ci;
             Thread.CurrentThread.CurrentUICulture = ci;
 
@@ -519,7 +518,7 @@ namespace MeshView.MeshDecimation.WedgeScene
             using StreamWriter writer = new StreamWriter (File.Open(file, FileMode.Create));
             // Only the stored mtl path is written; usemtl always names texmap regardless of the
             // material file content.
-            if (MtlFile.Count() > 0)
+            if (MtlFile.Length > 0)
             {
                 writer.Write("mtllib ");
                 writer.WriteLine(MtlFile);
