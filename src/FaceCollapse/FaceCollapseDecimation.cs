@@ -370,12 +370,12 @@ namespace MeshView.MeshDecimation.FaceCollapse
 
             Scene.VertexWedges[newVertex] = uniqueWedges.ToList();
 
-            //3. Mark the degenerate faces
+            //Mark the degenerate faces
             RemovedFaces.Add(face);
             foreach (int f in degenerate)
                 RemovedFaces.Add(f);
 
-            //4. Mark all triangles of vertex nv as dirty
+            //Mark all triangles of the new vertex as dirty
             SetAdjacentFacesDirty(newVertex);
         }
 

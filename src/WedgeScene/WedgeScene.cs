@@ -520,7 +520,7 @@ namespace MeshView.MeshDecimation.WedgeScene
             // material file content.
             if (MtlFile.Length > 0)
             {
-                writer.Write("mtllib ");
+                writer.Write($"{MTLLIB} ");
                 writer.WriteLine(MtlFile);
                 writer.WriteLine("usemtl texmap");
                 writer.WriteLine();
